@@ -5,6 +5,16 @@ using System.Text;
 
 namespace DigitalCertificateTester {
     /// <summary>
+    /// Severity of a report line, from plain information to a failure.
+    /// </summary>
+    internal enum Level {
+        Info,
+        Ok,
+        Warn,
+        Error
+    }
+
+    /// <summary>
     /// Outcome of a single test line.
     /// </summary>
     internal sealed class ReportItem {

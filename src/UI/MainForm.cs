@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using DigitalCertificateTester.Cli;
 using DigitalCertificateTester.Diagnostics;
 using DigitalCertificateTester.Engine;
 using DigitalCertificateTester.RunAs;
@@ -354,7 +355,8 @@ namespace DigitalCertificateTester.UI
             cbLocation.SelectedIndex = s.StoreLocation;
             cbStoreName.Text = s.StoreName;
             txtPfx.Text = s.PfxPath;
-            cbDriver.Text = s.Pkcs11Library;
+            // An empty saved library keeps the first driver that FindDrivers found.
+            if (s.Pkcs11Library.Length > 0) cbDriver.Text = s.Pkcs11Library;
             txtSlot.Text = s.Slot.ToString();
             txtCer.Text = s.CertificateFile;
             chkSha1.Checked = s.Sha1; chkSha256.Checked = s.Sha256; chkSha384.Checked = s.Sha384;
@@ -674,6 +676,7 @@ namespace DigitalCertificateTester.UI
                 s.Thumbprint = i.Certificate.Thumbprint;
                 // null means no PIN was supplied. An empty string means an empty PIN was typed.
                 s.SmartCardPin = chkScPin.Checked ? txtScPin.Text : null;
+                if (s.SmartCardPin != null) s.Kind = SourceKind.SmartCard;
             }
             return s;
         }
@@ -878,25 +881,7 @@ namespace DigitalCertificateTester.UI
         {
             KeySourceSettings source;
             if (!Prepare(out source)) return;
-            Execute("Inspect key", "inspect", source, null, null, delegate(Report r, CancellationToken t)
-            {
-                if (source.Kind == SourceKind.Pkcs11)
-                {
-                    // A token is inspected by a scan without a PIN, so only what the token shows
-                    // before login is listed.
-                    Pkcs11Inspector.Scan(source.Pkcs11Library, r, null);
-                    return;
-                }
-                try
-                {
-                    string file;
-                    KeyInspector.Inspect(CertificateLoader.Load(source, out file), source, r);
-                }
-                catch (Exception ex)
-                {
-                    ErrorExplainer.AddTo(r, "Certificate and key", "Certificate cannot be loaded", ex, Level.Error);
-                }
-            });
+            Execute("Inspect key", "inspect", source, null, null, (r, t) => CliMain.Inspect(source, r));
         }
 
         private void Scan()
