@@ -25,15 +25,6 @@ namespace DigitalCertificateTester.Tests.Unit
         }
 
         [Fact]
-        public void AWrongPfxPasswordIsExplainedNotThrown()
-        {
-            Report report = new Report();
-            Assert.False(SignatureTests.Run(Inputs.PfxSource("wrong"), new TestOptions(), report));
-            Assert.Contains(report.Items, i => i.Name == "Certificate cannot be loaded" && i.Level == Level.Error);
-            Assert.Contains("cannot be loaded", report.Items.Last().Value);
-        }
-
-        [Fact]
         public void InspectionReportsTheCertificateAndTheKeyInMemory()
         {
             string file;

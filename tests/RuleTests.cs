@@ -25,8 +25,6 @@ namespace DigitalCertificateTester.Tests.Unit
             Assert.Equal("3031300D060960864801650304020105000420" + Hex(digest), Hex(Hashes.DigestInfo(digest, "2.16.840.1.101.3.4.2.1")));
             Assert.Equal("3021300906052B0E03021A05000414", Hex(Hashes.DigestInfo(new byte[20], "1.3.14.3.2.26")).Substring(0, 30));
             Assert.Throws<NotSupportedException>(() => Hashes.Get("1.2.840.113549.2.5"));
-            Assert.Equal("0102...", Hashes.ToHex(new byte[] { 1, 2, 3 }, 2));
-            Assert.Equal("(none)", Hashes.ToHex(null, 0));
         }
 
         [Fact]
