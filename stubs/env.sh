@@ -10,6 +10,7 @@ if [ ! -f "$stubs_dir/lib/libcrypt32.so" ] || [ "$stubs_dir/cryptoapi.c" -nt "$s
 fi
 ln -sf libcrypt32.so "$stubs_dir/lib/libadvapi32.so"
 ln -sf libcrypt32.so "$stubs_dir/lib/libncrypt.so"
-ln -sf "$(ldconfig -p | awk '/libdl\.so\.2 / && $NF ~ /^\// { print $NF; exit }')" "$stubs_dir/lib/libdl.so"
+# The compiler names the libdl.so.2 of this machine's own architecture (x86 or Arm).
+ln -sf "$(readlink -f "$(cc -print-file-name=libdl.so.2)")" "$stubs_dir/lib/libdl.so"
 export LD_LIBRARY_PATH="$stubs_dir/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$stubs_dir/bin:$PATH"
