@@ -34,11 +34,6 @@ namespace DigitalCertificateTester.Cli
             "hash", "size", "seconds", "threads", "interval", "simulate"
         };
 
-        private static readonly string[] HashOids =
-        {
-            "2.16.840.1.101.3.4.2.1", "2.16.840.1.101.3.4.2.2", "2.16.840.1.101.3.4.2.3", "1.3.14.3.2.26"
-        };
-
         private const string UsageText =
             "Usage: \"Digital Certificate Tester.exe\" SOURCE [ACTION] [OPTIONS] [/json]\r\n" +
             "  SOURCE:  /store CurrentUser\\My /thumbprint T [/scpin PIN]\r\n" +
@@ -79,7 +74,10 @@ namespace DigitalCertificateTester.Cli
                     // The runner writes the secrets to the input and closes it.
                     string line;
                     while ((line = Console.In.ReadLine()) != null)
-                        if (line.IndexOf('=') > 0) map[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+                    {
+                        int eq = line.IndexOf('=');
+                        if (eq > 0) map[line.Substring(0, eq)] = line.Substring(eq + 1);
+                    }
                 }
                 List<string> actions = Flags.Take(5).Where(map.ContainsKey).ToList();
                 if (actions.Count > 1) throw new ArgumentException("Choose one action: " + string.Join(", ", actions.Select(a => "/" + a)) + ".");
@@ -213,8 +211,9 @@ namespace DigitalCertificateTester.Cli
         /// <summary>A hash by its name (SHA-256 or SHA256, any case) or by its OID.</summary>
         private static string HashOid(string value)
         {
-            string oid = HashOids.FirstOrDefault(o => string.Equals(Hashes.Get(o).Name.Replace("-", string.Empty),
-                value.Replace("-", string.Empty), StringComparison.OrdinalIgnoreCase)) ?? value;
+            HashInfo named = Hashes.Known.FirstOrDefault(h => string.Equals(h.Name.Replace("-", string.Empty),
+                value.Replace("-", string.Empty), StringComparison.OrdinalIgnoreCase));
+            string oid = named != null ? named.Oid : value;
             Hashes.Get(oid);
             return oid;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -47,20 +48,12 @@ namespace DigitalCertificateTester.Engine
                 return LoadPfx(source.PfxPath, source.PfxPassword, out file);
 
             string thumbprint = (source.Thumbprint ?? string.Empty).Replace(" ", string.Empty);
-            string where = (source.LocalMachine ? "Local Machine" : "Current User") + "\\" + source.StoreName;
-            X509Store store = new X509Store(source.StoreName, source.LocalMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-            try
-            {
-                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
-                if (found.Count == 0)
-                    throw new CryptographicException("The certificate with the thumbprint " + thumbprint + " is not in the store " + where + ".");
-                return found[0];
-            }
-            finally
-            {
-                store.Close();
-            }
+            X509Certificate2 found = ListStore(source.LocalMachine, source.StoreName, false).FirstOrDefault(c =>
+                string.Equals(c.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase));
+            if (found == null)
+                throw new CryptographicException("The certificate with the thumbprint " + thumbprint + " is not in the store "
+                    + (source.LocalMachine ? "Local Machine" : "Current User") + "\\" + source.StoreName + ".");
+            return found;
         }
     }
 }

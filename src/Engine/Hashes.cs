@@ -19,7 +19,8 @@ namespace DigitalCertificateTester.Engine
     /// </summary>
     internal static class Hashes
     {
-        private static readonly HashInfo[] Known =
+        /// <summary>Every hash the tester signs with.</summary>
+        public static readonly HashInfo[] Known =
         {
             new HashInfo { Name = "SHA-1", Oid = "1.3.14.3.2.26", Algorithm = HashAlgorithmName.SHA1 },
             new HashInfo { Name = "SHA-256", Oid = "2.16.840.1.101.3.4.2.1", Algorithm = HashAlgorithmName.SHA256 },
