@@ -119,6 +119,9 @@ namespace DigitalCertificateTester.Cli
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; cts.Cancel(); };
                 try
                 {
+                    string spec;
+                    if (action != "health" && map.TryGetValue("simulate", out spec))
+                        source.Certificate = Simulation.CreateBroken(spec);
                     switch (action)
                     {
                         case "inspect":
@@ -134,9 +137,6 @@ namespace DigitalCertificateTester.Cli
                             ProviderHealth.CheckAll(report, map.ContainsKey("problems"));
                             break;
                         default:
-                            string spec;
-                            if (map.TryGetValue("simulate", out spec))
-                                source.Certificate = Simulation.CreateBroken(spec);
                             SignatureTests.Run(source, test, report);
                             break;
                     }
