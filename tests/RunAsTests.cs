@@ -29,6 +29,18 @@ namespace DigitalCertificateTester.Tests.Unit
         }
 
         [Fact]
+        public void TheWorkerAsAServiceAccountRunsAsATaskAndStreamsTheVerdictBack()
+        {
+            Dictionary<string, string> extra;
+            string arguments = RunAsRunner.BuildArguments(Inputs.PfxSource(), "test", new TestOptions(), null, out extra);
+            ConcurrentQueue<ReportItem> items = new ConcurrentQueue<ReportItem>();
+            RunAsRunner.Run(RunAsIdentity.NetworkService, null, null, arguments, extra, 120, items.Enqueue, CancellationToken.None);
+            ReportItem verdict = items.Last();
+            Assert.Equal("Verdict", verdict.Name);
+            Assert.Equal(Level.Ok, verdict.Level);
+        }
+
+        [Fact]
         public void ATaskPastItsTimeLimitIsEndedAndSaysSo()
         {
             Dictionary<string, string> extra;
