@@ -125,16 +125,20 @@ namespace DigitalCertificateTester {
         /// </summary>
         public string ToJson() {
             StringBuilder sb = new StringBuilder();
+            ReportItem[] snapshot;
+            lock (Items) {
+                snapshot = Items.ToArray();
+            }
             // success becomes false once any item is Error; warnings never affect it.
-            sb.Append("{\"success\":").Append(HasErrors ? "false" : "true");
-            sb.Append(",\"errors\":").Append(Count(Level.Error));
-            sb.Append(",\"warnings\":").Append(Count(Level.Warn));
+            sb.Append("{\"success\":").Append(snapshot.Any(i => i.Level == Level.Error) ? "false" : "true");
+            sb.Append(",\"errors\":").Append(snapshot.Count(i => i.Level == Level.Error));
+            sb.Append(",\"warnings\":").Append(snapshot.Count(i => i.Level == Level.Warn));
             sb.Append(",\"items\":[");
-            for (int i = 0; i < Items.Count; i++) {
+            for (int i = 0; i < snapshot.Length; i++) {
                 if (i > 0) {
                     sb.Append(',');
                 }
-                ReportItem r = Items[i];
+                ReportItem r = snapshot[i];
                 sb.Append("{\"section\":").Append(Quote(r.Section));
                 sb.Append(",\"name\":").Append(Quote(r.Name));
                 sb.Append(",\"value\":").Append(Quote(r.Value));

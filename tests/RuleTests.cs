@@ -73,6 +73,10 @@ namespace DigitalCertificateTester.Tests.Unit
             Assert.Contains("/x/y.pfx", file.Summary);
             // A Win32 code is found in its HRESULT form.
             Assert.Equal("0x80070005 E_ACCESSDENIED", ErrorExplainer.Explain(new Win32Exception(5)).Code);
+            // A crypto HRESULT keeps its facility: NTE_BAD_DATA is named as itself, not as access denied.
+            string badData = ErrorExplainer.CodeName(unchecked((int)0x80090005));
+            Assert.StartsWith("0x80090005 (", badData);
+            Assert.DoesNotContain(new Win32Exception(5).Message, badData);
             // Without a code, the message text decides.
             Assert.Equal("0x80090016 NTE_BAD_KEYSET", ErrorExplainer.Explain(new InvalidOperationException("Keyset does not exist")).Code);
             Explanation unknown = ErrorExplainer.Explain(new InvalidOperationException("something else"));

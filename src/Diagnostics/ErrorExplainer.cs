@@ -34,7 +34,9 @@ namespace DigitalCertificateTester.Diagnostics
             for (var e = ex; e != null; e = e.InnerException)
             {
                 chain.Add(e);
-                if (e is AggregateException agg && e.InnerException == null)
+                // Every inner exception of an aggregate follows it; the loop then goes on with the
+                // first one's chain, so that one is listed twice.
+                if (e is AggregateException agg)
                     chain.AddRange(agg.InnerExceptions);
             }
             // This is built once, before any check, so every explanation carries the same
@@ -270,12 +272,13 @@ namespace DigitalCertificateTester.Diagnostics
                 // This uses the same two forms as in Explain: code 2 is found as 0x80070002
                 // ERROR_FILE_NOT_FOUND, and an HRESULT stored in the table is found as itself. The
                 // first entry in Table order wins.
-                if (k.Code == u || k.Code == (0x80070000u | (u & 0xFFFF)))
+                if (k.Code == u || (u <= 0xFFFF && k.Code == (0x80070000u | u)))
                     return "0x" + k.Code.ToString("X8") + " " + k.Name;
             }
-            // Outside the table, the text is the system message for the low 16 bits. For example,
+            // Outside the table, the text is the system message for the low 16 bits of a Win32
+            // code or of its HRESULT form, and for the whole code otherwise. For example,
             // 0x80070020 is shown with the message of Win32 error 32.
-            return "0x" + u.ToString("X8") + " (" + new Win32Exception(code & 0xFFFF).Message + ")";
+            return "0x" + u.ToString("X8") + " (" + new Win32Exception(u <= 0xFFFF || (u & 0xFFFF0000u) == 0x80070000u ? code & 0xFFFF : code).Message + ")";
         }
 
         /// <summary>Append an explanation to a report section: explanation first, then the raw message.</summary>
@@ -379,7 +382,7 @@ namespace DigitalCertificateTester.Diagnostics
                 Summary = "The provider failed (an internal error of the CSP/KSP or of the device).",
                 Causes = new[] { "A smart card or token that is stuck, a removed card, or a bug of the client software.", "A network HSM that dropped the connection." },
                 Remedies = new[] { "Unplug and plug the token, restart the smart card service (SCardSvr), reconnect the HSM, then retry." } },
-            new Known { Code = 0x8009002C, Name = "NTE_NO_KEY",
+            new Known { Code = 0x8009000D, Name = "NTE_NO_KEY",
                 Summary = "The private key does not exist (\"Key does not exist\").",
                 Causes = new[] { "The key was deleted from the token/HSM, or the certificate was copied without its key." },
                 Remedies = new[] { "Install the certificate again together with its key, or select the certificate that matches the key on the device." } },

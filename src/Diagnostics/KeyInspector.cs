@@ -258,8 +258,8 @@ namespace DigitalCertificateTester.Diagnostics
                 var parts = new System.Collections.Generic.List<string>();
                 if ((impl & 0x1) != 0) parts.Add("hardware");
                 if ((impl & 0x2) != 0) parts.Add("software");
-                if ((impl & 0x4) != 0) parts.Add("removable");
-                if ((impl & 0x8) != 0) parts.Add("virtual (VBS/TPM-protected)");
+                if ((impl & 0x8) != 0) parts.Add("removable");
+                if ((impl & 0x20) != 0) parts.Add("virtual (VBS/TPM-protected)");
                 return parts.Count == 0 ? ("unknown (0x" + impl.ToString("X") + ")") : string.Join(", ", parts);
             }
             catch (Exception) { return null; }

@@ -246,15 +246,16 @@ namespace DigitalCertificateTester.Diagnostics
             // The same PIN, refused once, is never tried again for this library: every refusal
             // decrements the retry counter, and on the last attempt the token is locked.
             string pinId = Pkcs11KeySigner.PinId(pin);
-            // Checked before the lock, so a refused PIN never reaches the device a second time.
-            if (IsRejected(handle.LibraryPath, pinId))
-            {
-                report.Add(section, "Login", "this PIN was rejected by the device before: it is not sent again (every wrong PIN decrements the retry counter). Change the PIN and scan again.", Level.Warn);
-                return;
-            }
             // Serializes logins that go through the same library handle.
             lock (handle.LoginSync)
             {
+                // Checked inside the lock, so a refused PIN never reaches the device a second
+                // time, even from a scan that runs at the same moment.
+                if (IsRejected(handle.LibraryPath, pinId))
+                {
+                    report.Add(section, "Login", "this PIN was rejected by the device before: it is not sent again (every wrong PIN decrements the retry counter). Change the PIN and scan again.", Level.Warn);
+                    return;
+                }
                 // LoggedInPin is set only on a fresh login, not when the token reports it is
                 // already logged in.
                 try { session.Login(CKU.CKU_USER, pin); handle.LoggedInPin = pinId; }

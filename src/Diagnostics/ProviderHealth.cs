@@ -62,14 +62,19 @@ namespace DigitalCertificateTester.Diagnostics
             try
             {
                 // Each store has its own try, so a failure in the CSP list still lets the KSPs be
-                // listed. Entries added before a failure are kept.
+                // listed. An entry that cannot be read is skipped; the entries after it are still
+                // listed.
                 using (var key = Registry.LocalMachine.OpenSubKey(CspKey))
                     if (key != null)
                         foreach (string name in key.GetSubKeyNames())
-                            using (var p = key.OpenSubKey(name))
-                                list.Add(new ProviderInfo { Name = name, Ksp = false,
-                                    Type = Convert.ToUInt32(p.GetValue("Type") ?? 0u),
-                                    Image = Convert.ToString(p.GetValue("Image Path")) });
+                            try
+                            {
+                                using (var p = key.OpenSubKey(name))
+                                    list.Add(new ProviderInfo { Name = name, Ksp = false,
+                                        Type = Convert.ToUInt32(p.GetValue("Type") ?? 0u),
+                                        Image = Convert.ToString(p.GetValue("Image Path")) });
+                            }
+                            catch (Exception) { }
             }
             catch (Exception) { }
             try
@@ -77,11 +82,15 @@ namespace DigitalCertificateTester.Diagnostics
                 using (var key = Registry.LocalMachine.OpenSubKey(KspKey))
                     if (key != null)
                         foreach (string name in key.GetSubKeyNames())
-                            using (var p = key.OpenSubKey(name))
-                            using (var um = key.OpenSubKey(name + @"\UM"))
-                                list.Add(new ProviderInfo { Name = name, Ksp = true,
-                                    Image = um == null ? string.Empty : Convert.ToString(um.GetValue("Image")),
-                                    Aliases = (p == null ? null : p.GetValue("Aliases") as string[]) ?? new string[0] });
+                            try
+                            {
+                                using (var p = key.OpenSubKey(name))
+                                using (var um = key.OpenSubKey(name + @"\UM"))
+                                    list.Add(new ProviderInfo { Name = name, Ksp = true,
+                                        Image = um == null ? string.Empty : Convert.ToString(um.GetValue("Image")),
+                                        Aliases = (p == null ? null : p.GetValue("Aliases") as string[]) ?? new string[0] });
+                            }
+                            catch (Exception) { }
             }
             catch (Exception) { }
             return list;

@@ -248,7 +248,8 @@ namespace DigitalCertificateTester.Engine
         public X509Certificate2 Certificate { get; }
         public bool IsEc { get { return _isEc; } }
         public string KeyDescription { get; }
-        public int Reloads { get; private set; }
+        private int _reloads;
+        public int Reloads { get { return _reloads; } }
         public int SlotIndexUsed { get; private set; } = -1;
         public bool VerifyPin { get; set; }
 
@@ -365,7 +366,7 @@ namespace DigitalCertificateTester.Engine
                     // Verbindung verloren (USB-Wiedereinstecken, Token-Wechsel, …):
                     // Handle verwerfen, Bibliothek/Slot/Session neu öffnen, einmal wiederholen.
                     _handle.Release(failedGeneration);
-                    Reloads++;
+                    Interlocked.Increment(ref _reloads);
                     // There is only one retry; a second connection loss or any other error reaches
                     // the caller.
                     return _handle.Use(delegate { return SignWithPooledSession(mechanism, input); });
@@ -538,13 +539,14 @@ namespace DigitalCertificateTester.Engine
 
         private void Login(ISession session, bool verify)
         {
-            if (Pkcs11Inspector.IsRejected(_handle.LibraryPath, _pinId))
-            {
-                throw new CryptographicException("The PKCS#11 device rejected the PIN (CKR_PIN_INCORRECT) earlier in this session. To avoid locking the device, the PIN is not sent again until it is changed or the application is restarted.");
-            }
-
             lock (_handle.LoginSync)
             {
+                // Checked inside the lock, as a login that runs at the same moment may be refused.
+                if (Pkcs11Inspector.IsRejected(_handle.LibraryPath, _pinId))
+                {
+                    throw new CryptographicException("The PKCS#11 device rejected the PIN (CKR_PIN_INCORRECT) earlier in this session. To avoid locking the device, the PIN is not sent again until it is changed or the application is restarted.");
+                }
+
                 // Mit anderer PIN: Bisherigen Benutzerkontext verlassen und neu anmelden,
                 // sonst gälte das alte Login für alle Zertifikate auf der Bibliothek
                 // (eigenständige Protokollierung je PIN).

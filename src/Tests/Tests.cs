@@ -211,6 +211,7 @@ namespace DigitalCertificateTester.Tests
             }
             catch (Exception ex)
             {
+                if (signer != null) { signer.Dispose(); }
                 ErrorExplainer.AddTo(report, "Open the key",
                     "The private key cannot be opened", ex, Level.Error);
                 KeyInspector.ExplainProviderFailure(certificate, report);
@@ -619,6 +620,7 @@ namespace DigitalCertificateTester.Tests
             catch (Exception ex)
             {
                 ErrorExplainer.AddTo(report, Section, "The key cannot be used", ex, Level.Error);
+                if (shared != null) { shared.Dispose(); }
                 return;
             }
 
