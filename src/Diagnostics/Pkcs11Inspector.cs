@@ -187,10 +187,10 @@ namespace DigitalCertificateTester.Diagnostics
                         factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
                     };
                     int visibleBeforeLogin = 0;
-                    foreach (var handle2 in session.FindAllObjects(certTemplate))
+                    foreach (var certificateHandle in session.FindAllObjects(certTemplate))
                     {
                         // Attribute indices follow this list: 0 value, 1 label, 2 id.
-                        var attributes = session.GetAttributeValue(handle2, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID });
+                        var attributes = session.GetAttributeValue(certificateHandle, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID });
                         // Objects without a readable value are skipped silently and not counted.
                         if (attributes[0].CannotBeRead) continue;
                         try
@@ -275,9 +275,9 @@ namespace DigitalCertificateTester.Diagnostics
             }
             // Also reached when the user was already logged in.
             report.Add(section, "Login", "the PIN was accepted: the objects that the token shows only after the login are listed", Level.Ok);
-            foreach (var handle2 in session.FindAllObjects(certTemplate))
+            foreach (var certificateHandle in session.FindAllObjects(certTemplate))
             {
-                var attributes = session.GetAttributeValue(handle2, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID });
+                var attributes = session.GetAttributeValue(certificateHandle, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_LABEL, CKA.CKA_ID });
                 if (attributes[0].CannotBeRead) continue;
                 try
                 {

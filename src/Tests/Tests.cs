@@ -189,20 +189,20 @@ namespace DigitalCertificateTester.Tests
                 }
 
                 // Which PKCS#11 object holds the key and which slot was used.
-                var reported = signer as Pkcs11KeySigner;
-                if (reported != null)
+                var pkcs11Signer = signer as Pkcs11KeySigner;
+                if (pkcs11Signer != null)
                 {
                     report.Add("Open the key", "Private key on the device",
-                               reported.DescribeKeyObject(), Level.Info);
+                               pkcs11Signer.DescribeKeyObject(), Level.Info);
                 }
-                if (reported != null && reported.SlotIndexUsed >= 0)
+                if (pkcs11Signer != null && pkcs11Signer.SlotIndexUsed >= 0)
                 {
                     // For PKCS#11, source.Slot may already hold the slot chosen by
                     // SignerFactory.Open. So "moved" means the signer used a different slot than
                     // the settings held after opening.
-                    bool moved = reported.SlotIndexUsed != source.Slot;
-                    report.Add("Open the key", "Slot used", reported.SlotIndexUsed
-                        + " (token '" + reported.SlotTokenLabel + "')"
+                    bool moved = pkcs11Signer.SlotIndexUsed != source.Slot;
+                    report.Add("Open the key", "Slot used", pkcs11Signer.SlotIndexUsed
+                        + " (token '" + pkcs11Signer.SlotTokenLabel + "')"
                         + (moved ? " - NOT the configured slot " + source.Slot
                             + ": the certificate was found on this token, so it was used "
                             + "(the order of the slots can change when tokens are plugged or unplugged)" : string.Empty),
@@ -796,11 +796,11 @@ namespace DigitalCertificateTester.Tests
                         outages++;
                         failedAt = DateTime.Now;
                         wasWorking = false;
-                        var ex2 = ErrorExplainer.Explain(ex);
+                        var explanation = ErrorExplainer.Explain(ex);
                         report.Add(Section,
                             DateTime.Now.ToString("HH:mm:ss"), "SIGNING FAILED: "
-                            + ex2.Summary + (ex2.Code.Length > 0 ? " [" + ex2.Code + "]" : string.Empty), Level.Error);
-                        foreach (string r in ex2.Remedies.Take(2))
+                            + explanation.Summary + (explanation.Code.Length > 0 ? " [" + explanation.Code + "]" : string.Empty), Level.Error);
+                        foreach (string r in explanation.Remedies.Take(2))
                         {
                             report.Add(Section, "  What to do", r, Level.Info);
                         }

@@ -981,13 +981,13 @@ namespace DigitalCertificateTester.UI
                 Report what = new Report();
                 KeyInspector.Inspect(cert, source, what);
                 // The key file path comes from the inspector's "Key file" item.
-                ReportItem container = what.Items.FirstOrDefault(i => i.Name == "Key file");
+                ReportItem keyFile = what.Items.FirstOrDefault(i => i.Name == "Key file");
                 r.Add("Private key access", "Certificate", cert.Subject, Level.Info);
                 r.AddRange(what.Items.Where(i => i.Name == "Provider" || i.Name == "Key set"
                     || i.Name == "Key container"));
                 // Without a file on disk there are no permissions to check, so only the warning is
                 // reported.
-                if (container == null || !File.Exists(container.Value))
+                if (keyFile == null || !File.Exists(keyFile.Value))
                 {
                     r.Add("Private key access", "Key file", @"The key has no file that can be checked (it is on a " +
                         @"smart card / HSM, in a PFX loaded in memory, or in another account's profile). For a " +
@@ -995,7 +995,7 @@ namespace DigitalCertificateTester.UI
                         @"run the test as that account instead.", Level.Warn);
                     return;
                 }
-                KeyAcl.CheckAccount(container.Value, account, r);
+                KeyAcl.CheckAccount(keyFile.Value, account, r);
             });
         }
 
