@@ -207,7 +207,7 @@ namespace DigitalCertificateTester {
                 return null;
             }
             return new ReportItem(Unescape(f[1]), Unescape(f[2]), Unescape(f[3]),
-                                  (Level)Math.Max(0, Math.Min(3, lvl)));
+                                  (Level)Math.Max(0, Math.Min((int)Level.Error, lvl)));
         }
 
         private static string Escape(string s) {

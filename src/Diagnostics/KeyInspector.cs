@@ -96,8 +96,7 @@ namespace DigitalCertificateTester.Diagnostics
             // Provider type 0 marks a CNG key storage provider; a non-zero value is a CryptoAPI
             // provider type.
             bool ksp = info.dwProvType == 0;
-            // 0x20 is CRYPT_MACHINE_KEYSET.
-            bool machine = (info.dwFlags & 0x20) != 0;
+            bool machine = (info.dwFlags & NativeMethods.CRYPT_MACHINE_KEYSET) != 0;
             report.Add(Section, "Provider", info.pwszProvName + (ksp ? "  -> KSP (CNG key storage provider)" : "  -> CSP (CryptoAPI provider, type " + info.dwProvType + ")"), Level.Info);
             report.Add(Section, "Key container", info.pwszContainerName, Level.Info);
             report.Add(Section, "Key set", machine ? "machine key (Local Machine)" : "user key (Current User)", Level.Info);
@@ -211,16 +210,16 @@ namespace DigitalCertificateTester.Diagnostics
                 // Silent makes a provider that needs UI (PIN, confirmation) throw instead of
                 // prompting, which ends in the catch below. MachineKey is set only for machine key
                 // sets.
-                var options = (System.Security.Cryptography.CngKeyOpenOptions)((machine ? 0x20 : 0) | 0x40);   // SILENT | MACHINE_KEY
+                var options = (machine ? System.Security.Cryptography.CngKeyOpenOptions.MachineKey : System.Security.Cryptography.CngKeyOpenOptions.None) | System.Security.Cryptography.CngKeyOpenOptions.Silent;
                 using (var key = System.Security.Cryptography.CngKey.Open(info.pwszContainerName, new System.Security.Cryptography.CngProvider(info.pwszProvName), options))
                 {
                     report.Add(Section, "CNG key", key.Algorithm.Algorithm + ", " + key.KeySize + " bits, " + (key.IsMachineKey ? "machine" : "user") + " key" + (key.IsEphemeral ? ", ephemeral" : string.Empty), Level.Info);
-                    report.Add(Section, "Export policy", ((int)key.ExportPolicy) == 0 ? "not exportable" : key.ExportPolicy.ToString(), Level.Info);
+                    report.Add(Section, "Export policy", key.ExportPolicy == System.Security.Cryptography.CngExportPolicies.None ? "not exportable" : key.ExportPolicy.ToString(), Level.Info);
 
                     try
                     {
                         var policy = key.UIPolicy;
-                        report.Add(Section, "UI policy", policy.ProtectionLevel.ToString() + (string.IsNullOrEmpty(policy.UseContext) ? string.Empty : ", " + policy.UseContext) + ((int)policy.ProtectionLevel != 0 ? "  (the key asks a person for confirmation/PIN: a service cannot use it)" : string.Empty), (int)policy.ProtectionLevel != 0 ? Level.Warn : Level.Info);
+                        report.Add(Section, "UI policy", policy.ProtectionLevel.ToString() + (string.IsNullOrEmpty(policy.UseContext) ? string.Empty : ", " + policy.UseContext) + (policy.ProtectionLevel != System.Security.Cryptography.CngUIProtectionLevels.None ? "  (the key asks a person for confirmation/PIN: a service cannot use it)" : string.Empty), policy.ProtectionLevel != System.Security.Cryptography.CngUIProtectionLevels.None ? Level.Warn : Level.Info);
                     }
                     catch (Exception) { }
 

@@ -16,7 +16,7 @@ namespace DigitalCertificateTester.Engine
         public const uint CRYPT_MACHINE_KEYSET = 0x20;
         private const uint CRYPT_SILENT = 0x40;
         private const uint CRYPT_VERIFYCONTEXT = 0xF0000000;
-        private const uint CERT_KEY_PROV_INFO_PROP_ID = 2;
+        public const uint CERT_KEY_PROV_INFO_PROP_ID = 2;
         private const uint AT_SIGNATURE = 2;
         private const uint PP_KEYEXCHANGE_PIN = 32;
         private const uint PP_SIGNATURE_PIN = 33;

@@ -52,11 +52,11 @@ namespace DigitalCertificateTester.Engine
 
             IntPtr block = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.CRYPT_KEY_PROV_INFO)));
             Marshal.StructureToPtr(pi, block, false);
-            // Property 2, as the declaration notes. It is attached to this certificate object's
-            // context only, as a copy, so the block and its strings are freed afterwards.
+            // It is attached to this certificate object's context only, as a copy, so the block
+            // and its strings are freed afterwards.
             try
             {
-                if (!CertSetCertificateContextProperty(broken.Handle, 2u, 0u, block))
+                if (!CertSetCertificateContextProperty(broken.Handle, NativeMethods.CERT_KEY_PROV_INFO_PROP_ID, 0u, block))
                     throw new CryptographicException("The simulation cannot attach the provider to the certificate: " + Marshal.GetLastWin32Error().ToString());
             }
             finally

@@ -113,9 +113,8 @@ namespace DigitalCertificateTester.Engine
             if (String.IsNullOrEmpty(provInfo.pwszContainerName))
                 throw new CryptographicException("The private key of the certificate does not exist: the certificate refers to a key without a name of '" + provider + "'. Windows does not save the ECDSA key of a PFX file whose key has no friendly name when the certificate is installed in a certificate store. Install the certificate again from a PFX file whose key has a friendly name, or use the PFX file.");
 
-            // 0x20 marks a machine key set. Without it the container is looked up among the user's
-            // keys.
-            bool machine = (provInfo.dwFlags & 0x20u) != 0;
+            // Without CRYPT_MACHINE_KEYSET the container is looked up among the user's keys.
+            bool machine = (provInfo.dwFlags & NativeMethods.CRYPT_MACHINE_KEYSET) != 0;
             try
             {
                 CngKey key = CngKey.Open(provInfo.pwszContainerName, new CngProvider(provInfo.pwszProvName),
