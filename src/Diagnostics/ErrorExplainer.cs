@@ -51,7 +51,7 @@ namespace DigitalCertificateTester.Diagnostics
                 // The whole chain is searched for a Pkcs11Exception before anything else, so its
                 // return value decides the explanation even when a wrapper carries an HRESULT of
                 // its own. The first one counted from the outermost exception is used.
-                if (c is Net.Pkcs11Interop.Common.Pkcs11Exception p)
+                if (c is Pkcs11Exception p)
                     return ExplainPkcs11(p.RV, all);
             }
 

@@ -174,7 +174,7 @@ namespace DigitalCertificateTester.Diagnostics
         private static bool IsAdmin()
         {
             // A role check that throws is reported as not an administrator.
-            try { return new System.Security.Principal.WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator); }
+            try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
             catch (Exception) { return false; }
         }
 
@@ -368,7 +368,7 @@ namespace DigitalCertificateTester.Diagnostics
             string[] families = { "safenet", "etoken", "alfasign", "luna", "cryptoki", "utimaco", "nshield", "ncipher", "yubi", "gemalto", "idprime", "entrust", "thales", "smart card" };
             string word = families.FirstOrDefault(w => key.Contains(w));
             if (word == null) return;
-            System.Collections.Generic.List<string> siblings = ProviderHealth.Enumerate().Where(p => !string.Equals(p.Name, provider, StringComparison.OrdinalIgnoreCase) && p.Name.ToLowerInvariant().Contains(word == "etoken" ? "etoken" : word)).Select(p => (p.Ksp ? "KSP " : "CSP ") + "'" + p.Name + "'").ToList();
+            System.Collections.Generic.List<string> siblings = ProviderHealth.Enumerate().Where(p => !string.Equals(p.Name, provider, StringComparison.OrdinalIgnoreCase) && p.Name.ToLowerInvariant().Contains(word)).Select(p => (p.Ksp ? "KSP " : "CSP ") + "'" + p.Name + "'").ToList();
             // SafeNet and eToken names are treated as one family, and labels already found are not
             // added twice.
             if (word == "safenet" || word == "etoken")

@@ -149,7 +149,7 @@ namespace DigitalCertificateTester.Diagnostics
                 if (flags.UserPinToBeChanged)
                     report.Add(location, "User PIN", "must be changed before use", Level.Warn);
                 // A maximum of 0 is shown as unlimited.
-                report.Add(location, "Sessions", (token.SessionCount) + " open / maximum " + (token.MaxSessionCount == 0 ? "unlimited" : token.MaxSessionCount.ToString()), Level.Info);
+                report.Add(location, "Sessions", token.SessionCount + " open / maximum " + (token.MaxSessionCount == 0 ? "unlimited" : token.MaxSessionCount.ToString()), Level.Info);
             }
             catch (Exception ex)
             {

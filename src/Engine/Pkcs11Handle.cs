@@ -234,7 +234,7 @@ namespace DigitalCertificateTester.Engine
         }
 
         // Begrenzt die parallelen Signaturen dieses Signierers auf maxSessions.
-        private readonly System.Threading.SemaphoreSlim _concurrency;
+        private readonly SemaphoreSlim _concurrency;
 
         // Lazy: beim ersten Signieren ermittelt
         private readonly object _slotSync = new object();
@@ -262,7 +262,7 @@ namespace DigitalCertificateTester.Engine
             Certificate = certificate;
             _certificateValue = certificate.RawData;
             // A maxSessions of zero or less still allows one signature at a time.
-            _concurrency = new System.Threading.SemaphoreSlim(Math.Max(1, maxSessions));
+            _concurrency = new SemaphoreSlim(Math.Max(1, maxSessions));
 
             string algorithm = certificate.GetKeyAlgorithm();
             // rsaEncryption and id-ecPublicKey; any other key algorithm is refused at
@@ -577,7 +577,7 @@ namespace DigitalCertificateTester.Engine
             }
         }
 
-        private ISlot SelectSlot(System.Collections.Generic.List<ISlot> slots, out byte[] certificateId)
+        private ISlot SelectSlot(List<ISlot> slots, out byte[] certificateId)
         {
             // Zuerst das konfigurierte Slot, dann die übrigen: erst nach dem Zertifikat,
             // dann nach dem öffentlichen Schlüssel suchen.
@@ -764,7 +764,7 @@ namespace DigitalCertificateTester.Engine
                 return digest;
             }
             byte[] truncated = new byte[_ecOrderLength];
-            System.Array.Copy(digest, truncated, _ecOrderLength);
+            Array.Copy(digest, truncated, _ecOrderLength);
             return truncated;
         }
 

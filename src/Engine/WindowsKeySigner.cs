@@ -137,9 +137,7 @@ namespace DigitalCertificateTester.Engine
 
             // CNG keys take the PIN as a key property. CryptoAPI RSA keys get it through their
             // container. Any other key type is refused.
-            CngKey cng = (key as RSACng) != null ? ((RSACng)key).Key : null;
-            if (cng == null && (key as ECDsaCng) != null)
-                cng = ((ECDsaCng)key).Key;
+            CngKey cng = key is RSACng rsaCng ? rsaCng.Key : key is ECDsaCng ecdsaCng ? ecdsaCng.Key : null;
             if (cng != null)
             {
                 cng.SetProperty(new CngProperty("SmartCardPin", utf16, CngPropertyOptions.None));
