@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using DigitalCertificateTester.Engine;
 using Xunit;
 
@@ -39,12 +41,31 @@ namespace DigitalCertificateTester.Tests.Unit
         private static bool Make()
         {
             Directory.CreateDirectory(Folder);
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -subj /CN=DCT-Test -days 30");
+            // certmgr drops the key of a PFX when one of its private values is a leading zero byte
+            // short of its full length (a Mono fault); openssl makes such a key now and then.
+            do
+            {
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -subj /CN=DCT-Test -days 30");
+            }
+            while (!FullLength());
             Run("openssl", "x509 -in cert.pem -outform der -out cert.der");
             Run("openssl", "pkcs8 -topk8 -nocrypt -in key.pem -out key-pkcs8.pem");
             Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out test.pfx -passout pass:" + Password
                 + " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             return true;
+        }
+
+        /// <summary>
+        /// Whether every private value of key.pem has its full length: the INTEGERs are version, n,
+        /// e, d, p, q, dp, dq and qinv; n carries a sign byte, d is as long as n without it and the
+        /// others half as long.
+        /// </summary>
+        private static bool FullLength()
+        {
+            Run("openssl", "rsa -in key.pem -traditional -out rsa.pem");
+            int[] l = Regex.Matches(Run("openssl", "asn1parse -in rsa.pem"), @"l=\s*(\d+) prim: INTEGER")
+                .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            return l[3] >= l[1] - 1 && l.Skip(4).All(x => x >= (l[1] - 1) / 2);
         }
 
         private static bool MakeToken()
